@@ -44,3 +44,15 @@ internal sealed class Copy {
             "{0} channel offline","Dismiss alert"});
     }
 }
+
+/// <summary>
+/// One name per string of Copy, in the order of its arrays.
+/// </summary>
+internal enum TextId {
+    OfflineTitle, OfflineText, Retry, Startup, RuntimeHint,
+    Permission, Camera, Microphone, Notifications, Clipboard,
+    BrowserError, PopupError, DataAccess,
+    InstallRuntime, DomainSettings, Refresh, CurrentEntry, DomainHint,
+    DomainInvalid, DomainSaveError, Save, Cancel, TrayOpen, TrayExit,
+    ChannelOffline, CloseAlert
+}

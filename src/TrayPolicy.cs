@@ -38,3 +38,9 @@ internal static class TrayPolicy {
         return background && pending && trayReady && !closing;
     }
 }
+
+internal enum CloseAction {
+    Close,
+    KeepVisible,
+    Hide
+}
