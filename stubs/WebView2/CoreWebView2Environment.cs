@@ -78,9 +78,9 @@ namespace Microsoft.Web.WebView2.Core {
                 try {
                     input.Write(data, 0, data.Length);
                     input.Flush();
-                } catch (IOException error) {
+                } catch (IOException) {
                     calls.Remove(id);
-                    result.SetException(error);
+                    result.SetException(new InvalidOperationException("Chromium is not running."));
                 }
             }
             return result.Task;
