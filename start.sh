@@ -11,14 +11,19 @@ pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 dotnet stubs/service/bin/Debug/net10.0/Service.dll "$port" &
 pids+=($!)
-until curl -sk -o /dev/null "https://localhost:$port/"; do sleep 0.5; done
+until curl -sk -o /dev/null "https://localhost:$port/"; do
+    kill -0 "${pids[0]}" 2>/dev/null || { echo "The service stand-in did not start on port $port." >&2; exit 1; }
+    sleep 0.5
+done
 config="${XDG_DATA_HOME:-$HOME/.local/share}/LANVORIO"
 if [ ! -f "$config/entry.txt" ]; then
     mkdir -p "$config"
     echo "https://localhost:$port/" > "$config/entry.txt"
 fi
 if [ -z "${DISPLAY:-}" ]; then
-    export DISPLAY=:99
+    number=99
+    while [ -e "/tmp/.X11-unix/X$number" ]; do number=$((number + 1)); done
+    export DISPLAY=":$number"
     Xvfb "$DISPLAY" -screen 0 1400x900x24 &
     pids+=($!)
     sleep 1
