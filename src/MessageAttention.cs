@@ -55,10 +55,10 @@ internal sealed class MessageAttention {
     internal bool Received(string json, string appUrl, string source) {
         Dictionary<string, object> record = Parse(json);
         string id = Text(record, "requestId");
-        Dictionary<string, object> response = record == null ? null : Value(record, "response") as Dictionary<string, object>;
+        Dictionary<string, object> response = Value(record, "response") as Dictionary<string, object>;
         // Opcode 1 is a text frame; binary frames carry no JSON.
-        if (id == null || !sockets.Contains(id) || response == null || !(Value(response, "opcode") is int) ||
-            (int)Value(response, "opcode") != 1 || !Policy.IsAppUrl(source, appUrl)) {
+        if (id == null || !sockets.Contains(id) || !(Value(response, "opcode") is int opcode) || opcode != 1 ||
+            !Policy.IsAppUrl(source, appUrl)) {
             return false;
         }
         Dictionary<string, object> frame = Parse(Text(response, "payloadData"));
@@ -86,9 +86,8 @@ internal sealed class MessageAttention {
         }
         string conversation = Text(frame, "conversationId");
         string message = Text(frame, "messageId");
-        if (type != "message" || id != signedInSocket || CurrentScope == null || !(Value(frame, "incoming") is bool) ||
-            !(bool)Value(frame, "incoming") || string.IsNullOrEmpty(conversation) || string.IsNullOrEmpty(message) ||
-            !seenMessages.Add(message)) {
+        if (type != "message" || id != signedInSocket || CurrentScope == null || !(Value(frame, "incoming") is bool incoming) ||
+            !incoming || string.IsNullOrEmpty(conversation) || string.IsNullOrEmpty(message) || !seenMessages.Add(message)) {
             return false;
         }
         newest = new MessageTarget(conversation, message);
