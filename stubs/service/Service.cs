@@ -32,10 +32,11 @@ builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(port, listen
 WebApplication app = builder.Build();
 app.UseWebSockets();
 
-async Task Send(object frame) {
+// To one socket, or to every open one; one send at a time, as WebSocket requires.
+async Task Send(object frame, WebSocket only = null) {
     byte[] data = JsonSerializer.SerializeToUtf8Bytes(frame);
     WebSocket[] open;
-    lock (gate) { open = sockets.ToArray(); }
+    lock (gate) { open = only != null ? new[] { only } : sockets.ToArray(); }
     await sending.WaitAsync();
     try {
         foreach (WebSocket socket in open.Where(s => s.State == WebSocketState.Open)) {
@@ -69,13 +70,7 @@ foreach (string entry in new[] { "/", "/sales_web/" }) {
         string signedIn;
         lock (gate) { sockets.Add(socket); signedIn = account; }
         if (signedIn != null) {
-            await sending.WaitAsync();
-            try {
-                await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { type = "session", scope = signedIn }),
-                    WebSocketMessageType.Text, true, CancellationToken.None);
-            } finally {
-                sending.Release();
-            }
+            await Send(new { type = "session", scope = signedIn }, socket);
         }
         byte[] buffer = new byte[4096];
         try {
