@@ -964,7 +964,9 @@ internal sealed class BrowserForm : Form
       }
       else
       {
+        // A reload raises no source change, so the handlers the reset removed are attached here.
         view.CoreWebView2.Reload();
+        if (attentionEnabled) { AttachAttention(view.CoreWebView2); }
       }
     }
     catch (Exception ex)
@@ -1081,7 +1083,8 @@ internal sealed class BrowserForm : Form
     {
       StartMainAsync(); return;
     }
-    try { view.CoreWebView2.Navigate(appUrl); }
+    // Saving the address already shown raises no source change either, so they are attached here too.
+    try { view.CoreWebView2.Navigate(appUrl); if (attentionEnabled) { AttachAttention(view.CoreWebView2); } }
     catch (Exception ex)
     {
       Program.Log("DOMAIN_NAVIGATION_ERROR " + ex.GetType().Name);

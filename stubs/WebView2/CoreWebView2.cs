@@ -211,6 +211,10 @@ namespace Microsoft.Web.WebView2.Core {
         }
 
         private void Changed(string url, bool newDocument) {
+            // As in WebView2, a reload of the address already shown changes no source.
+            if (url == Source) {
+                return;
+            }
             Source = url;
             if (SourceChanged != null) {
                 SourceChanged(this, new CoreWebView2SourceChangedEventArgs(newDocument));

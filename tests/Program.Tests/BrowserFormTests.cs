@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -47,6 +48,14 @@ public class BrowserFormTests {
             Run("curl", "-sk -X POST " + entry + "control/notice?channel=Shop");
             Run("curl", "-sk -X POST " + entry + "control/session?scope=account-1");
             Assert.True(Wait(log, "ALERT_CHANNEL_SHOWN", 300));
+            // Refresh reloads the page, and messages on its new socket still alert.
+            File.Delete(log);
+            form.Invoke(new Action(() => form.Controls.OfType<ToolStrip>().Single().Items[1].PerformClick()));
+            Assert.True(Wait(log, "NAVIGATION main=True success=True status=200", 300));
+            for (int i = 0; i < 20 && !Wait(log, "ALERT_MESSAGE_SOUND", 10); i++) {
+                Run("curl", "-sk -X POST " + entry + "control/message?conversation=c2");
+            }
+            Assert.True(Wait(log, "ALERT_MESSAGE_SOUND", 10));
             form.Invoke(new Action(Application.Exit));
             ui.Join(10000);
         } finally {
