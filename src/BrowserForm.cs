@@ -514,10 +514,16 @@ internal sealed class BrowserForm : Form
 
   private void ShowStartupError(bool dataAccessFailure)
   {
+    // The previous view is disposed with its controls, so rebuilding it leaves no handles behind.
+    Control[] previous = new Control[startupPanel.Controls.Count];
+    startupPanel.Controls.CopyTo(previous, 0);
     startupPanel.Controls.Clear();
+    foreach (Control old in previous) { old.Dispose(); }
     TableLayoutPanel layout = new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=6,Padding=new Padding(28)};
     layout.RowStyles.Add(new RowStyle(SizeType.Percent,50F)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.Percent,50F));
-    Label title=new Label{Text=copy.T(TextId.Startup),AutoSize=true,Anchor=AnchorStyles.None,Font=new Font(SystemFonts.MessageBoxFont.FontFamily,18F)};
+    Font titleFont=new Font(SystemFonts.MessageBoxFont.FontFamily,18F);
+    Label title=new Label{Text=copy.T(TextId.Startup),AutoSize=true,Anchor=AnchorStyles.None,Font=titleFont};
+    title.Disposed+=delegate { titleFont.Dispose(); };
     Label body=new Label{Text=dataAccessFailure ? copy.T(TextId.DataAccess) + Environment.NewLine + Program.ProfileDirectory : copy.T(TextId.RuntimeHint),AutoSize=true,Anchor=AnchorStyles.None,MaximumSize=new Size(380,0),Margin=new Padding(0,12,0,20)};
     Button retry=new Button{Text=copy.T(TextId.Retry),AutoSize=true,Anchor=AnchorStyles.None,Padding=new Padding(20,4,20,4)};
     retry.Click+=async delegate { await StartMainAsync(); };
