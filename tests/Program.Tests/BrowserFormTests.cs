@@ -39,11 +39,7 @@ public class BrowserFormTests {
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Assert.True(Wait(log, "NAVIGATION main=True success=True status=200", 300));
-            // The page opens its socket after it has loaded, so a message may come before it.
-            for (int i = 0; i < 20 && !Wait(log, "ALERT_MESSAGE_SOUND", 10); i++) {
-                Run("curl", "-sk -X POST " + entry + "control/message?conversation=c1");
-            }
-            Assert.True(Wait(log, "ALERT_MESSAGE_SOUND", 10));
+            Assert.True(MessageAlerts(log, entry, "c1"));
             // Notices are read when the socket signs in or renews.
             Run("curl", "-sk -X POST " + entry + "control/notice?channel=Shop");
             Run("curl", "-sk -X POST " + entry + "control/session?scope=account-1");
@@ -52,10 +48,7 @@ public class BrowserFormTests {
             File.Delete(log);
             form.Invoke(new Action(() => form.Controls.OfType<ToolStrip>().Single().Items[1].PerformClick()));
             Assert.True(Wait(log, "NAVIGATION main=True success=True status=200", 300));
-            for (int i = 0; i < 20 && !Wait(log, "ALERT_MESSAGE_SOUND", 10); i++) {
-                Run("curl", "-sk -X POST " + entry + "control/message?conversation=c2");
-            }
-            Assert.True(Wait(log, "ALERT_MESSAGE_SOUND", 10));
+            Assert.True(MessageAlerts(log, entry, "c2"));
             form.Invoke(new Action(Application.Exit));
             ui.Join(10000);
         } finally {
@@ -63,6 +56,15 @@ public class BrowserFormTests {
                 service.Kill();
             }
         }
+    }
+
+    // The page opens its socket after it has loaded, so a message may come before it: messages are
+    // sent again until one alerts.
+    static bool MessageAlerts(string log, string entry, string conversation) {
+        for (int i = 0; i < 20 && !Wait(log, "ALERT_MESSAGE_SOUND", 10); i++) {
+            Run("curl", "-sk -X POST " + entry + "control/message?conversation=" + conversation);
+        }
+        return Wait(log, "ALERT_MESSAGE_SOUND", 10);
     }
 
     static int Run(string file, string arguments) {
