@@ -161,11 +161,10 @@ internal sealed class BrowserForm : Form
     }
     Activated += async delegate
     {
-      BrowserForm source = root;
       // Each activation takes a fresh revision on the root; any later activation, deactivation,
       // hide or reset bumps it again, so an OpenPendingAsync started here drops out once the
       // window has lost focus in between.
-      long revision = ++source.activationRevision;
+      long revision = ++root.activationRevision;
       root.StopAttention();
       // A restore from the tray runs its own pending-message navigation after a short delay, so
       // activation must not start a second one for the same capture.
@@ -696,8 +695,7 @@ internal sealed class BrowserForm : Form
     });
     string response = await view.CoreWebView2.CallDevToolsProtocolMethodAsync(
       "Runtime.evaluate", parameters);
-    string result = response;
-    var record = serializer.DeserializeObject(result) as System.Collections.Generic.Dictionary<string, object>;
+    var record = serializer.DeserializeObject(response) as System.Collections.Generic.Dictionary<string, object>;
     object outcome;
     // A script exception or a result without a value becomes null, which True() and the callers
     // treat as "not ok".
