@@ -863,7 +863,7 @@ internal sealed class BrowserForm : Form
       WindowAttention.Flash(Handle, true);
       if (trayReady && tray != null)
       {
-        try { tray.ShowBalloonTip(10000, "LANVORIO", text, ToolTipIcon.Warning); }
+        try { tray.ShowBalloonTip(10000, Program.WindowTitle, text, ToolTipIcon.Warning); }
         catch { }
       }
     }
@@ -1135,7 +1135,7 @@ internal sealed class BrowserForm : Form
       {
         if (!closing && !IsDisposed)
           BeginInvoke(new Action(delegate {
-            MessageBox.Show(this, copy.T(TextId.BrowserError), "LANVORIO",
+            MessageBox.Show(this, copy.T(TextId.BrowserError), Program.WindowTitle,
                             MessageBoxButtons.OK, MessageBoxIcon.Information);
           }));
       }
@@ -1174,7 +1174,7 @@ internal sealed class BrowserForm : Form
       if (!closing && !root.closing)
       {
         BeginInvoke(new Action(delegate {
-          MessageBox.Show(this, copy.T(TextId.PopupError), "LANVORIO",
+          MessageBox.Show(this, copy.T(TextId.PopupError), Program.WindowTitle,
                           MessageBoxButtons.OK, MessageBoxIcon.Information);
         }));
       }
